@@ -61,7 +61,7 @@ public sealed class MainForm : Form
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
-        ClientSize = new Size(440, 360);
+        ClientSize = new Size(440, 456);
         BackColor = Color.FromArgb(10, 14, 20);
         ForeColor = Color.FromArgb(238, 242, 247);
         Font = new Font("Segoe UI", 10);
@@ -103,7 +103,7 @@ public sealed class MainForm : Form
         {
             Text = "Токен: vpn-service.example → «Подключить VPN» или «Скопировать токен» (pv1...).\r\nЗапуск от администратора обязателен. Ошибки: sing-box.log в папке клиента.",
             ForeColor = Color.FromArgb(139, 149, 165),
-            Location = new Point(24, 318),
+            Location = new Point(24, 404),
             Size = new Size(392, 40),
         };
 
