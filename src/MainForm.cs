@@ -344,6 +344,11 @@ public sealed class MainForm : Form
             {
                 cancelled = true;
             }
+            catch (Exception ex) when (!_shuttingDown)
+            {
+                MessageBox.Show(ex.Message, "Ошибка подключения", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                SetConnectedUi(false);
+            }
 
             if (cancelled && !_shuttingDown)
             {
