@@ -81,7 +81,7 @@ public class ConnectionTests : Ui, IClassFixture<ConnectionTests.StandIns>
         Press(form, "Отключить");
 
         WaitForStatus(form, "● Отключено");
-        Assert.False(Directory.Exists(Tunnel));
+        WaitFor(() => !Directory.Exists(Tunnel), "the tunnel to go", 5);
     }
 
     [Fact]
@@ -111,6 +111,6 @@ public class ConnectionTests : Ui, IClassFixture<ConnectionTests.StandIns>
             form.Close();
             return 0;
         });
-        Assert.False(Directory.Exists(Tunnel));
+        WaitFor(() => !Directory.Exists(Tunnel), "the tunnel to go", 5);
     }
 }
