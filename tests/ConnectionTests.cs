@@ -106,11 +106,7 @@ public class ConnectionTests : Ui, IClassFixture<ConnectionTests.StandIns>
 
         Press(form, "Подключить");
         WaitForStatus(form, "● Подключено");
-        Do(() =>
-        {
-            form.Close();
-            return 0;
-        });
+        Do(() => form.Close());
         WaitFor(() => !Directory.Exists(Tunnel), "the tunnel to go", 5);
     }
 }

@@ -72,11 +72,7 @@ public class SettingsTests : Ui
 
         Assert.Equal("https://vpn.test", Text(Box(form, 0)));
         Assert.Equal("pv1.linked", Text(Box(form, 1)));
-        Do(() =>
-        {
-            form.Dispose();
-            return 0;
-        });
+        Do(() => form.Dispose());
     }
 
     [Fact]

@@ -22,7 +22,6 @@ public abstract class Ui : IDisposable
         {
             foreach (var form in Application.OpenForms.Cast<Form>().ToList())
                 form.Close();
-            return 0;
         });
         DeleteFiles();
     }
@@ -53,6 +52,8 @@ public abstract class Ui : IDisposable
     }
 
     protected static T Do<T>(Func<T> action) => (T)Host.Invoke(action);
+
+    protected static void Do(Action action) => Host.Invoke(action);
 
     // Opens the window with the launch link Program would hand it; a question it asks is left open.
     protected static Func<MainForm?> Open(string? link = null)
