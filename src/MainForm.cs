@@ -20,6 +20,7 @@ public sealed class MainForm : Form
     private CancellationTokenSource? _connectCts;
     private volatile bool _shuttingDown;
     private readonly string _singBoxLogPath;
+    private readonly object _singBoxLogLock = new();
 
     private static readonly string[] SingBoxReadyMarkers =
     [
@@ -617,7 +618,8 @@ public sealed class MainForm : Form
             return;
         try
         {
-            File.AppendAllText(_singBoxLogPath, line + Environment.NewLine);
+            lock (_singBoxLogLock)
+                File.AppendAllText(_singBoxLogPath, line + Environment.NewLine);
         }
         catch { }
     }
@@ -719,7 +721,9 @@ private static async Task WaitForTunInterfaceDownAsync(CancellationToken ct = de
             return "";
         try
         {
-            var lines = File.ReadAllLines(_singBoxLogPath);
+            string[] lines;
+            lock (_singBoxLogLock)
+                lines = File.ReadAllLines(_singBoxLogPath);
             if (lines.Length <= maxLines)
                 return string.Join(Environment.NewLine, lines);
             return string.Join(Environment.NewLine, lines[^maxLines..]);
@@ -760,6 +764,8 @@ private static async Task WaitForTunInterfaceDownAsync(CancellationToken ct = de
                 proc.Dispose();
             }
         }
+        else
+            proc?.Dispose();
 
         foreach (var p in Process.GetProcessesByName("sing-box"))
         {

@@ -60,13 +60,18 @@ public class ConnectionTests : Ui, IClassFixture<ConnectionTests.StandIns>
         Assert.Contains("inbound/tun[tun-in]: started at Solteza", File.ReadAllText(Path.Combine(Root, "sing-box.log")));
     }
 
-    [Fact]
-    public void RefusedTokenShowsServiceDetail()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void RefusedTokenShowsServiceDetail(bool byLink)
     {
         File.WriteAllText(Path.Combine(Root, "server.url"), _server);
-        var form = Window(Open());
-        Type(Box(form, 1), "pv1.refused");
-        Press(form, "Подключить");
+        var form = Window(Open(byLink ? "pulsevpn://connect?token=pv1.refused" : null));
+        if (!byLink)
+        {
+            Type(Box(form, 1), "pv1.refused");
+            Press(form, "Подключить");
+        }
 
         Assert.Equal("Токен не принят сервисом", Answer("OK"));
         WaitForStatus(form, "● Отключено");
