@@ -674,7 +674,7 @@ public sealed class MainForm : Form
         }
     }
 
-private static async Task EnsureNoSingBoxRunningAsync(CancellationToken ct = default)
+    private static async Task EnsureNoSingBoxRunningAsync(CancellationToken ct = default)
     {
         foreach (var proc in Process.GetProcessesByName("sing-box"))
         {
@@ -703,7 +703,7 @@ private static async Task EnsureNoSingBoxRunningAsync(CancellationToken ct = def
         await WaitForTunInterfaceDownAsync(ct);
     }
 
-private static async Task WaitForTunInterfaceDownAsync(CancellationToken ct = default)
+    private static async Task WaitForTunInterfaceDownAsync(CancellationToken ct = default)
     {
         var deadline = DateTime.UtcNow.AddSeconds(8);
         while (DateTime.UtcNow < deadline)
