@@ -422,7 +422,7 @@ public sealed class MainForm : Form
         var singBox = Path.Combine(_binDir, "sing-box.exe");
         if (!File.Exists(singBox))
         {
-            MessageBox.Show($"Не найден bin\\sing-box.exe\r\nПереустановите клиент Solteza.", "Solteza",
+            MessageBox.Show("Не найден bin\\sing-box.exe\r\nПереустановите клиент Solteza.", "Solteza",
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
             SetConnectedUi(false);
             return;
@@ -738,8 +738,7 @@ public sealed class MainForm : Form
     {
         try
         {
-            var node = JsonNode.Parse(body);
-            return node?["detail"]?.ToString();
+            return JsonNode.Parse(body)?["detail"]?.ToString();
         }
         catch
         {
